@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -21,15 +20,16 @@ namespace TeldaRel.Launcher.Tests {
         internal static readonly string InstallRoot = AppDomain.CurrentDomain.BaseDirectory;
         internal static readonly string Stubs = FindStubs();
         internal const string BackendOrigin = "https://localhost:38443";
-        private readonly StringBuilder output = new StringBuilder();
 
         internal LauncherRun() {
             UserRoot = Path.Combine(Path.GetTempPath(), "teldarel-test-" + Guid.NewGuid().ToString("N"));
+            OutputFile = UserRoot + ".out";
             Environment = new Dictionary<string, string> { { "TELDAREL_USER_ROOT", UserRoot }, { "HTTPS_PROXY", null }, { "HTTP_PROXY", null }, { "ALL_PROXY", null } };
         }
 
         internal string UserRoot { get; private set; }
         internal Dictionary<string, string> Environment { get; private set; }
+        internal string OutputFile { get; private set; }
         internal string LauncherLog { get { return File.ReadAllText(Path.Combine(UserRoot, "logs", "launcher.log")); } }
         internal string PidFile { get { return Path.Combine(UserRoot, "launcher", "caddy.pid"); } }
         internal int CaddyPid { get { return int.Parse(File.ReadAllText(PidFile)); } }
@@ -46,21 +46,16 @@ namespace TeldaRel.Launcher.Tests {
         }
 
         /// <summary>
-        /// Returns the exit code. Caddy inherits the launcher's stdout and stderr, so the streams
-        /// are read as they come and never waited on to end.
+        /// Returns the exit code. Caddy inherits the launcher's stdout and stderr, so they go to a
+        /// file that outlives the launcher: a pipe would break when the test stops reading it.
         /// </summary>
         internal int Run(params string[] arguments) {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(InstallRoot, "TeldaRel.Launcher.exe") + "\" " + string.Join(" ", arguments)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            string command = "exec mono '" + Path.Combine(InstallRoot, "TeldaRel.Launcher.exe") + "' " + string.Join(" ", arguments) + " >> '" + OutputFile + "' 2>&1";
+            ProcessStartInfo info = new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"") { UseShellExecute = false };
             foreach (KeyValuePair<string, string> variable in Environment) {
                 if (variable.Value == null) info.EnvironmentVariables.Remove(variable.Key); else info.EnvironmentVariables[variable.Key] = variable.Value;
             }
-            using (Process process = new Process { StartInfo = info }) {
-                DataReceivedEventHandler append = (sender, line) => { if (line.Data != null) lock (output) output.AppendLine(line.Data); };
-                process.OutputDataReceived += append;
-                process.ErrorDataReceived += append;
-                process.Start();
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
+            using (Process process = Process.Start(info)) {
                 Assert.True(process.WaitForExit(60000), "the launcher did not exit");
                 return process.ExitCode;
             }
@@ -69,7 +64,7 @@ namespace TeldaRel.Launcher.Tests {
         /// <summary>
         /// What the launcher and the programs it started printed so far.
         /// </summary>
-        internal string Output { get { lock (output) return output.ToString(); } }
+        internal string Output { get { return File.Exists(OutputFile) ? File.ReadAllText(OutputFile) : string.Empty; } }
 
         /// <summary>
         /// Waits for a stand-in that the launcher started to print the expected text.
@@ -86,6 +81,7 @@ namespace TeldaRel.Launcher.Tests {
         public void Dispose() {
             Run("stop", "--silent");
             Directory.Delete(UserRoot, true);
+            File.Delete(OutputFile);
         }
 
         private static string FindStubs() {
