@@ -13,7 +13,7 @@ namespace TeldaRel.Launcher.Tests {
     /// </summary>
     public class RuleTests {
         private const string Proxy = "http://proxy.test:3128";
-        // Nothing listens here, so a probe through this proxy fails at once.
+        // A proxy that only has to be found and hashed: nothing listens on it.
         private const string DeadProxy = "127.0.0.1:9";
 
         [Theory]
