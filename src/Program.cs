@@ -242,9 +242,9 @@ namespace TeldaRel.Launcher {
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings")) {
                     if (key == null || Convert.ToInt32(key.GetValue("ProxyEnable", 0), CultureInfo.InvariantCulture) != 1) return string.Empty;
                     string proxy = Convert.ToString(key.GetValue("ProxyServer", string.Empty), CultureInfo.InvariantCulture).Trim();
-                    // A per-scheme list such as "http=a:80;https=b:443" yields the https entry,
-                    // else the http entry; if neither exists, no proxy is used.
-                    if (proxy.Contains(";")) {
+                    // A per-scheme list such as "http=a:80;https=b:443", or a single "https=b:443",
+                    // yields the https entry, else the http entry; if neither exists, no proxy is used.
+                    if (proxy.Contains("=")) {
                         Dictionary<string, string> items = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                         foreach (string part in proxy.Split(';')) { string[] pair = part.Split(new[] { '=' }, 2); if (pair.Length == 2) items[pair[0].Trim()] = pair[1].Trim(); }
                         string selected;

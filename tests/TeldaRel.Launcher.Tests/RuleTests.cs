@@ -93,8 +93,10 @@ namespace TeldaRel.Launcher.Tests {
             }
         }
 
-        [Fact]
-        public void RegistryProxyListGivesItsHttpsEntry() {
+        [Theory]
+        [InlineData("http=127.0.0.1:8;https=" + DeadProxy)]
+        [InlineData("https=" + DeadProxy)]
+        public void RegistryProxyListGivesItsHttpsEntry(string proxyServer) {
             const string path = "Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings";
             // The first key that this test creates is removed afterwards; values it overwrote are put back.
             string created = null;
@@ -106,7 +108,7 @@ namespace TeldaRel.Launcher.Tests {
             object enable = null, server = null;
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(path)) {
                 enable = key.GetValue("ProxyEnable"); server = key.GetValue("ProxyServer");
-                key.SetValue("ProxyEnable", 1); key.SetValue("ProxyServer", "http=127.0.0.1:8;https=" + DeadProxy);
+                key.SetValue("ProxyEnable", 1); key.SetValue("ProxyServer", proxyServer);
                 key.Flush();
             }
             try {
