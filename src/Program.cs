@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -188,7 +189,7 @@ namespace TeldaRel.Launcher {
             return NewNetworkRoute(backendUri, "direct", normalizedOrigin, string.Empty, false, false);
         }
         internal static string ProxyConfigHash(string value) {
-            using (var sha = System.Security.Cryptography.SHA256.Create()) {
+            using (SHA256 sha = SHA256.Create()) {
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value ?? string.Empty))).Replace("-", "").ToLowerInvariant();
             }
         }
